@@ -1,0 +1,14 @@
+using lorrevia.com.UCS.Common;
+using lorrevia.com.Bridge.Common;
+
+namespace lorrevia.com.UCS.CentralUnit
+{
+    public class NodeInstanceID_OtherCloud
+    {
+        public static void RefreshNodeInstanceID_OtherCloud(UCSLeadingSRVBase inUCSLeadingSRVBase)
+        {
+            //メタデータサービスがないため、コンピュータ名からインスタンス名を作る
+            INIInstanceENV.NodeInstanceName = NodeInstanceID_Common.GetNodeInstanceName(BRGEnvironments.ComputerName);
+        }
+    }
+}
