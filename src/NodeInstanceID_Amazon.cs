@@ -59,9 +59,9 @@ namespace lorrevia.com.UCS.CentralUnit
 
             //リトライしながらAmazonのインスタンスIDを取得する
             int iRetryCount = 0;
-            // Attempts total MaximumRetryCount + 2, since the limit is compared before the counter
-            // grows. For example, a limit of 3 gives 5 requests and 4 sleeps, and a limit of 0
-            // gives 2 requests. Sleep blocks the calling thread, so the worst-case delay is about
+            // Attempts total MaximumRetryCount + 1: the first request and at most MaximumRetryCount
+            // retries. For example, a limit of 3 gives 4 requests and 3 sleeps, and a limit of 0
+            // gives 1 request. Sleep blocks the calling thread, so the worst-case delay is about
             // the number of attempts times HttpTimeoutMilliseconds plus the sleeps.
             while(true)
             {
@@ -73,7 +73,7 @@ namespace lorrevia.com.UCS.CentralUnit
                 else
                 {
                     //取得失敗
-                    if(iRetryCount > INIInstanceConditionENV_Amazon.MaximumRetryCount)
+                    if(iRetryCount >= INIInstanceConditionENV_Amazon.MaximumRetryCount)
                     {
                         //リトライ失敗
                         return false;
