@@ -9,6 +9,10 @@ namespace lorrevia.com.UCS.CentralUnit
 {
     public class NodeInstanceID_Azure
     {
+        /// <summary>
+        /// AzureのインスタンスIDとインスタンス名のリフレッシュ
+        /// </summary>
+        /// <param name="inUCSLeadingSRVBase">UCSLeadingSRVサービスベースクラス</param>
         public static void RefreshNodeInstanceID_Azure(UCSLeadingSRVBase inUCSLeadingSRVBase)
         {
             string lastInstanceID = INIInstanceENV.AzureInstanceID;

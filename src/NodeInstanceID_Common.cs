@@ -9,13 +9,18 @@ namespace lorrevia.com.UCS.CentralUnit
 {
     public class NodeInstanceID_Common
     {
-        //インスタンス名: 前後の空白を除き、英数字・'-'・'_'・'.'以外は'_'にする
+        /// <summary>
+        /// インスタンス名: 前後の空白を除き、英数字・'-'・'_'・'.'以外は'_'にする
+        /// </summary>
+        /// <param name="inName">名前</param>
         public static string GetNodeInstanceName(string inName)
         {
             return new string(inName.Trim().Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == '.' ? c : '_').ToArray());
         }
 
-        //WindowsSIDの代わりの識別子: コンピュータ名とネットワークインタフェースのMACアドレス(整列)のSHA-256
+        /// <summary>
+        /// WindowsSIDの代わりの識別子: コンピュータ名とネットワークインタフェースのMACアドレス(整列)のSHA-256
+        /// </summary>
         public static string GetNodeInformation()
         {
             string[] macAddresses = NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).OrderBy(m => m, StringComparer.Ordinal).ToArray();

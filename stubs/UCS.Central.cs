@@ -32,6 +32,33 @@ namespace lorrevia.com.UCS.Central
         }
 
         /// <summary>
+        /// INIAgentENVのオーナーのストア
+        /// </summary>
+        public static string OwnerFolderPath
+        {
+            get { return Path.Combine(RootPath, INIAgentENV.OwnerCD); }
+        }
+
+        /// <summary>
+        /// INIAgentENVのノードが登録済みかどうか
+        /// </summary>
+        public static bool IsNodeRegistered
+        {
+            get { return INIAgentENV.OwnerCD.Length > 0 && INIAgentENV.NodeID.Length > 0 && Directory.Exists(Path.Combine(OwnerFolderPath, INIAgentENV.NodeID)); }
+        }
+
+        /// <summary>
+        /// 4つの定義の番号: ノードのエラー条件・エラー除外、オーナー共通のエラー条件・エラー除外
+        /// </summary>
+        public static void ReadDefineNumbers(string inOwnerFolderPath, string inNodeID, out int outNode_ErrorCondition, out int outNode_ErrorExcept, out int outOwner_ErrorCondition, out int outOwner_ErrorExcept)
+        {
+            outNode_ErrorCondition = ReadNumber(Path.Combine(inOwnerFolderPath, inNodeID, "ErrorCondition.txt"));
+            outNode_ErrorExcept = ReadNumber(Path.Combine(inOwnerFolderPath, inNodeID, "ErrorExcept.txt"));
+            outOwner_ErrorCondition = ReadNumber(Path.Combine(inOwnerFolderPath, "ErrorCondition.txt"));
+            outOwner_ErrorExcept = ReadNumber(Path.Combine(inOwnerFolderPath, "ErrorExcept.txt"));
+        }
+
+        /// <summary>
         /// 定義の番号: 1行目(定義がなければ0)
         /// </summary>
         public static int ReadNumber(string inFilePath)
@@ -175,11 +202,7 @@ namespace lorrevia.com.UCS.Central
     {
         public static void GetDefineNumbers(UCSDBConnectOwner inUCSDBConnectOwner, string inNodeID, out int outNode_ErrorCondition, out int outNode_ErrorExcept, out int outOwner_ErrorCondition, out int outOwner_ErrorExcept)
         {
-            string tFolderPath = inUCSDBConnectOwner.m_FolderPath;
-            outNode_ErrorCondition = CentralStore.ReadNumber(Path.Combine(tFolderPath, inNodeID, "ErrorCondition.txt"));
-            outNode_ErrorExcept = CentralStore.ReadNumber(Path.Combine(tFolderPath, inNodeID, "ErrorExcept.txt"));
-            outOwner_ErrorCondition = CentralStore.ReadNumber(Path.Combine(tFolderPath, "ErrorCondition.txt"));
-            outOwner_ErrorExcept = CentralStore.ReadNumber(Path.Combine(tFolderPath, "ErrorExcept.txt"));
+            CentralStore.ReadDefineNumbers(inUCSDBConnectOwner.m_FolderPath, inNodeID, out outNode_ErrorCondition, out outNode_ErrorExcept, out outOwner_ErrorCondition, out outOwner_ErrorExcept);
         }
 
         /// <exception cref="UserException">異常な行がある場合</exception>
@@ -216,7 +239,7 @@ namespace lorrevia.com.UCS.WebGate
 
         public UCSWebProxy()
         {
-            m_OwnerFolderPath = Path.Combine(CentralStore.RootPath, INIAgentENV.OwnerCD);
+            m_OwnerFolderPath = CentralStore.OwnerFolderPath;
             m_NodeFolderPath = Path.Combine(m_OwnerFolderPath, INIAgentENV.NodeID);
         }
 
@@ -228,10 +251,7 @@ namespace lorrevia.com.UCS.WebGate
         public bool GetDefineNumbers(out int outINIFileUploadNumber, out int outNode_ErrorCondition, out int outNode_ErrorExcept, out int outOwner_ErrorCondition, out int outOwner_ErrorExcept)
         {
             outINIFileUploadNumber = doReadUploadNumber();
-            outNode_ErrorCondition = CentralStore.ReadNumber(Path.Combine(m_NodeFolderPath, "ErrorCondition.txt"));
-            outNode_ErrorExcept = CentralStore.ReadNumber(Path.Combine(m_NodeFolderPath, "ErrorExcept.txt"));
-            outOwner_ErrorCondition = CentralStore.ReadNumber(Path.Combine(m_OwnerFolderPath, "ErrorCondition.txt"));
-            outOwner_ErrorExcept = CentralStore.ReadNumber(Path.Combine(m_OwnerFolderPath, "ErrorExcept.txt"));
+            CentralStore.ReadDefineNumbers(m_OwnerFolderPath, INIAgentENV.NodeID, out outNode_ErrorCondition, out outNode_ErrorExcept, out outOwner_ErrorCondition, out outOwner_ErrorExcept);
             return doCheck(null);
         }
 
@@ -270,7 +290,7 @@ namespace lorrevia.com.UCS.WebGate
         private bool doCheck(string inResult)
         {
             if (!Directory.Exists(CentralStore.RootPath)) inResult = "Central store not found: " + CentralStore.RootPath;
-            else if (INIAgentENV.OwnerCD.Length == 0 || INIAgentENV.NodeID.Length == 0 || !Directory.Exists(m_NodeFolderPath)) inResult = "Node not registered: " + INIAgentENV.OwnerCD + "/" + INIAgentENV.NodeID;
+            else if (!CentralStore.IsNodeRegistered) inResult = "Node not registered: " + INIAgentENV.OwnerCD + "/" + INIAgentENV.NodeID;
             m_ResultMessage = inResult ?? string.Empty;
             return inResult == null;
         }
@@ -369,9 +389,8 @@ namespace lorrevia.com.UCS.Agent
         /// </summary>
         private static MonitorResult doWrite(IEnumerable<string> inLines)
         {
-            string tOwnerFolderPath = Path.Combine(CentralStore.RootPath, INIAgentENV.OwnerCD);
-            string tNodeFolderPath = Path.Combine(tOwnerFolderPath, INIAgentENV.NodeID);
-            if (INIAgentENV.OwnerCD.Length == 0 || INIAgentENV.NodeID.Length == 0 || !Directory.Exists(tNodeFolderPath)) return MonitorResult.Error;
+            string tOwnerFolderPath = CentralStore.OwnerFolderPath;
+            if (!CentralStore.IsNodeRegistered) return MonitorResult.Error;
             try
             {
                 Directory.CreateDirectory(Path.Combine(tOwnerFolderPath, "Monitor"));
@@ -381,7 +400,7 @@ namespace lorrevia.com.UCS.Agent
             {
                 return MonitorResult.Error;
             }
-            return File.Exists(Path.Combine(tNodeFolderPath, "NodeStop")) ? MonitorResult.Final_ERROR_NodeStop : MonitorResult.Success;
+            return File.Exists(Path.Combine(tOwnerFolderPath, INIAgentENV.NodeID, "NodeStop")) ? MonitorResult.Final_ERROR_NodeStop : MonitorResult.Success;
         }
     }
 }
