@@ -141,14 +141,14 @@ namespace lorrevia.com.UCS.CentralUnit
 			}
 			m_UCSLeadingSRVBase.WriteInformationMessage(4210, inService.ServiceName);
 			inService.Start(inArguments);
-			// This busy-polls without sleeping until the service reports StartPending or Running;
-			// only a stop request ends it otherwise.
+			// This busy-polls without sleeping until the service reports StartPending, Running or
+			// Stopped; a service that failed at once is left to doPendingProcess, which logs its stop.
 			while (true) {
 				if (m_UCSLeadingSRVBase.StopRequested) {
 					return;
 				}
 				inService.Refresh();
-				if (inService.Status == System.ServiceProcess.ServiceControllerStatus.StartPending) {
+				if (inService.Status == System.ServiceProcess.ServiceControllerStatus.StartPending || inService.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) {
 					break;
 				} else if (inService.Status == System.ServiceProcess.ServiceControllerStatus.Running) {
 					return;

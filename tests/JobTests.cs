@@ -144,7 +144,7 @@ public class JobTests
     }
 
     [Fact]
-    public void GrandServices_StopReportsWhatItStoppedAndKillsAHungCompanion()
+    public void GrandServices_StopReportsWhatItStoppedKillsAHungCompanionAndSeesAFailedStart()
     {
         using Home home = new Home();
         home.Write("INI/INILeadingSRV.ini", "ServiceStopPendingAlarm1Seconds=1\nServiceStopPendingAlarm2Seconds=1");
@@ -160,6 +160,11 @@ public class JobTests
         Assert.Contains("LastStatus=Stop", home.Read("Status/UCSAgentService.ini"));
         services.Stop(out watch, out agent, out condition);
         Assert.False(watch || agent || condition);
+
+        home.Write("SCM/UCSAgentSRV", "#!/bin/sh\nexit 1\n");
+        Task start = Task.Run(() => services.StartService(services.UCSAgentService, new string[0]));
+        Assert.True(start.Wait(10000));
+        Assert.Matches(" 4240 .*UCSAgentService", home.Log.TrimEnd().Split('\n').Last());
     }
 
     [Fact]
