@@ -414,9 +414,17 @@ namespace lorrevia.com.UCS.CentralUnit
 						inBeforeUpdate();
 					}
 					// The backup is taken before anything is written, so every failure branch
-					// below can restore the previous files.
+					// below can restore the previous files. A failed backup runs the after
+					// callback before the error goes up, as the finally below would.
 					BackupMethod BackupMethod = new BackupMethod(UCSEnvironments.BRGEnvironments.INIFileFolderPath);
-					BackupMethod.BackupFiles();
+					try {
+						BackupMethod.BackupFiles();
+					} catch {
+						if (inAfterUpdate != null) {
+							inAfterUpdate();
+						}
+						throw;
+					}
 					m_UCSLeadingSRVBase.WriteInformationMessage(4111, BackupMethod.BackupFolderPath);
 					try {
 						INIFileImportResult INIFileImportResult = INIExportFileBase.ImportINIFileStrings(CDATAInformations);
