@@ -162,8 +162,9 @@ public class JobTests
         Assert.False(watch || agent || condition);
 
         home.Write("SCM/UCSAgentSRV", "#!/bin/sh\nexit 1\n");
-        Task start = Task.Run(() => services.StartService(services.UCSAgentService, new string[0]));
-        Assert.True(start.Wait(10000));
+        Thread start = new Thread(() => services.StartService(services.UCSAgentService, new string[0])) { IsBackground = true };
+        start.Start();
+        Assert.True(start.Join(10000));
         Assert.Matches(" 4240 .*UCSAgentService", home.Log.TrimEnd().Split('\n').Last());
     }
 
