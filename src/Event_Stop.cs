@@ -75,7 +75,7 @@ namespace lorrevia.com.UCS.CentralUnit
         /// </summary>
         /// <exception cref="Exceptions">ファイルの作成位置に接続できないため、読込み・作成・上書きできませんでした。</exception>
         /// <exception cref="Exceptions">ファイルの設定データが異常です。</exception>
-        public void SendShurtdownMessage()
+        public void SendShutdownMessage()
         {
             // サーバシャットダウンメッセージ送信オフの場合は何もしない
             if (!INILeadingNotification.UseServerShutdown) return;

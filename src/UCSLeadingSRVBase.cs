@@ -225,7 +225,7 @@ namespace lorrevia.com.UCS.CentralUnit
             // サーバシャットダウン通知
             using (Event_Stop tEvent_Stop = new Event_Stop(this))
             {
-                tEvent_Stop.SendShurtdownMessage();
+                tEvent_Stop.SendShutdownMessage();
             }
         }
 
