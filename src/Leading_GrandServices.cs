@@ -168,13 +168,13 @@ namespace lorrevia.com.UCS.CentralUnit
 		/// <summary>
 		/// セントラル管理サービスを停止する。
 		/// </summary>
-		public void Stop(out bool outStoptUCSWatchService, out bool outStoptUCSAgentService, out bool outStoptUCSConditionService)
+		public void Stop(out bool outStopUCSWatchService, out bool outStopUCSAgentService, out bool outStopUCSConditionService)
 		{
 			// Watch is stopped first and agent last, the reverse of Start. Each flag is true only
 			// when a Stop command was actually issued.
-			outStoptUCSWatchService = doStop(m_UCSWatchService);
-			outStoptUCSConditionService = doStop(m_UCSConditionService);
-			outStoptUCSAgentService = doStop(m_UCSAgentService);
+			outStopUCSWatchService = doStop(m_UCSWatchService);
+			outStopUCSConditionService = doStop(m_UCSConditionService);
+			outStopUCSAgentService = doStop(m_UCSAgentService);
 		}
 		//
 		private bool doStop(ServiceController inService)
