@@ -176,7 +176,7 @@ namespace lorrevia.com.UCS.CentralUnit
 				return false;
 			} else {
 				using (UCSDBTransactionOwner UCSDBTransactionOwner = new UCSDBTransactionOwner(inUCSDBConnectOwner)) {
-					int DefineNumber_Owner_ErrorCondition_DB;
+					int DefineNumber_Owner_ErrorCondition;
 					string[] DefineOptionType;
 					string[] DefineConditionKind;
 					string[] DefineConditionLevelCondition;
@@ -188,9 +188,9 @@ namespace lorrevia.com.UCS.CentralUnit
 					string[] DefineAUX3;
 					// An empty node ID selects the owner-wide definitions instead of the ones for
 					// this node.
-					ErrorConditionDBAccess.GetErrorConditions(UCSDBTransactionOwner, string.Empty, inTBLNode, out DefineNumber_Owner_ErrorCondition_DB, out DefineOptionType, out DefineConditionKind, out DefineConditionLevelCondition,
+					ErrorConditionDBAccess.GetErrorConditions(UCSDBTransactionOwner, string.Empty, inTBLNode, out DefineNumber_Owner_ErrorCondition, out DefineOptionType, out DefineConditionKind, out DefineConditionLevelCondition,
 						out DefineConditionCode, out DefineConditionLevelUpper1, out DefineConditionLevelUpper2, out DefineAUX1, out DefineAUX2, out DefineAUX3);
-					if (!INIDefineUp.Save_ErrorCondition_Owner(DefineNumber_Owner_ErrorCondition_DB, DefineOptionType, DefineConditionKind, DefineConditionLevelCondition, DefineConditionCode,
+					if (!INIDefineUp.Save_ErrorCondition_Owner(DefineNumber_Owner_ErrorCondition, DefineOptionType, DefineConditionKind, DefineConditionLevelCondition, DefineConditionCode,
 						DefineConditionLevelUpper1, DefineConditionLevelUpper2, DefineAUX1, DefineAUX2, DefineAUX3)) {
 						return false;
 					} else {
